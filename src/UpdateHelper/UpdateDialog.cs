@@ -142,6 +142,9 @@ namespace Lanlara.UpdateHelper
             if (silent)
                 Visible = false;
             LogToWindow(Messages.Get("StartUpdatingProcess"));
+            // The log box's handle must exist before the worker starts, so that its LogToWindow
+            // calls see InvokeRequired and go to the UI thread.
+            _ = logTextBox.Handle;
             updateThread.Start(this);
         }
 
