@@ -134,10 +134,11 @@ namespace Lanlara.UpdateHelper
                     }
                 }
             }
+            // The components come first, so that a switch that fails can be logged.
+            InitializeComponent();
             // Runs before the caption and the first message are fetched, so that /language already
             // decides their text, and before the silent flag is read.
             ProcessCommandArguments();
-            InitializeComponent();
             Text = Messages.Get("UpdateDialogCaption");
             if (silent)
                 Visible = false;

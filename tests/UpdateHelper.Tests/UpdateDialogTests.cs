@@ -78,5 +78,12 @@ namespace Lanlara.UpdateHelper.Tests
                 "/updatecmdargs:-q now", "/parentexecname:" + Script("parent", 0));
             Assert.Equal(new[] { "setup1 -q now", "setup2 -q now", "parent" }, LogLines());
         }
+
+        [Fact]
+        public void BadSwitchValuesDoNotStopTheUpdate()
+        {
+            RunHelper(null, "/pid:zz", "/language:Klingon", "/parentexecname:" + Script("parent", 0));
+            Assert.Equal(new[] { "parent" }, LogLines());
+        }
     }
 }
