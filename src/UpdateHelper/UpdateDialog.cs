@@ -150,6 +150,17 @@ namespace Lanlara.UpdateHelper
         }
 
         /// <summary>
+        /// Application.Run shows its main form, so a silent dialog refuses to become visible here.
+        /// It still gets its handle, without which the worker's Close would not end the run.
+        /// </summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            if (silent && !IsHandleCreated)
+                CreateHandle();
+            base.SetVisibleCore(value && !silent);
+        }
+
+        /// <summary>
         /// Each /path switch adds one entry, and the installers run in this order.
         /// </summary>
         private readonly List<string> pathToUpdate = new List<string>();

@@ -85,5 +85,32 @@ namespace Lanlara.UpdateHelper.Tests
             RunHelper(null, "/pid:zz", "/language:Klingon", "/parentexecname:" + Script("parent", 0));
             Assert.Equal(new[] { "parent" }, LogLines());
         }
+
+        [Fact]
+        public void SilentKeepsTheDialogHidden()
+        {
+            string mapStates = "";
+            RunHelper(helper =>
+            {
+                for (int i = 0; i < 300 && !helper.WaitForExit(100); i++)
+                {
+                    // Finds the dialog by its English caption and prints its Map State.
+                    var xwininfo = new ProcessStartInfo("xwininfo", "-name Updating")
+                    {
+                        UseShellExecute = false,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true
+                    };
+                    using (Process p = Process.Start(xwininfo))
+                    {
+                        mapStates += p.StandardOutput.ReadToEnd();
+                        p.WaitForExit();
+                    }
+                }
+            }, "/silent", "/parentexecname:" + Script("parent", 0));
+            Assert.Contains("IsUnMapped", mapStates);
+            Assert.DoesNotContain("IsViewable", mapStates);
+            Assert.Equal(new[] { "parent" }, LogLines());
+        }
     }
 }
