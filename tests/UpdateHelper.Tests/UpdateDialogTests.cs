@@ -44,11 +44,14 @@ namespace Lanlara.UpdateHelper.Tests
         }
 
         /// <summary>
-        /// Runs the helper, calls whileRunning as soon as it started, and
+        /// Runs the helper with stubs/ first on PATH, calls whileRunning as soon as it started, and
         /// asserts that it exits 0 by itself; returns its standard output.
         /// </summary>
         private static string RunHelper(Action<Process> whileRunning, params string[] args)
         {
+            string stubs = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(stubs, "stubs")))
+                stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
             var startInfo = new ProcessStartInfo("mono",
                 "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateHelper.exe") + "\" " +
                 string.Join(" ", args.Select(a => "\"" + a + "\"")))
@@ -56,6 +59,7 @@ namespace Lanlara.UpdateHelper.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
+            startInfo.EnvironmentVariables["PATH"] = Path.Combine(stubs, "stubs") + ":" + startInfo.EnvironmentVariables["PATH"];
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process helper = Process.Start(startInfo))
             {
@@ -111,6 +115,13 @@ namespace Lanlara.UpdateHelper.Tests
             Assert.Contains("IsUnMapped", mapStates);
             Assert.DoesNotContain("IsViewable", mapStates);
             Assert.Equal(new[] { "parent" }, LogLines());
+        }
+
+        [Fact]
+        public void ServiceStartsTheParentThroughNet()
+        {
+            string output = RunHelper(null, "/service", "/parentexecname:My Host");
+            Assert.Contains("My Host service was started", output);
         }
     }
 }
