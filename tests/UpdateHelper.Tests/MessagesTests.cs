@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Lanlara.UpdateHelper;
 using Lanlara.Xml;
 using Xunit;
 
