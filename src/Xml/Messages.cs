@@ -173,10 +173,11 @@ namespace Lanlara.Xml
         /// Reads only manifest resources whose names start with "Lanlara.", end with ".xml" and
         /// contain "Messages" after the first character, and records all of them under the
         /// assembly's location. A null stream leaves the document empty, so LoadDocument adds
-        /// nothing.
+        /// nothing. A dynamic assembly has no manifest resources to read and is skipped.
         /// </summary>
         private static void LoadFromAssembly(Assembly assembly,bool replaceMessages)
         {
+            if (assembly.IsDynamic) return;
             foreach (string resName in assembly.GetManifestResourceNames())
             {
                 if (resName.StartsWith(@"Lanlara.") && resName.EndsWith(@".xml") &&
@@ -196,8 +197,8 @@ namespace Lanlara.Xml
 
         /// <summary>
         /// A text always overwrites an earlier one with the same name, so the last source loaded
-        /// wins. replaceMessages affects only the bookkeeping: when true a name is appended to the
-        /// source's list even if it is already there, and when false such duplicates are skipped.
+        /// wins, and a name already in the source's list is not appended again, whatever
+        /// replaceMessages says, so a reload does not record it twice.
         /// </summary>
         private static void LoadDocument(XmlDocument doc, string fileName, bool replaceMessages)
         {
@@ -250,7 +251,7 @@ namespace Lanlara.Xml
                             {
                                 messagesInFiles.Add(fileName, new List<string>());
                             }
-                            if (replaceMessages || !messagesInFiles[fileName].Contains(wordNode.Name))
+                            if (!messagesInFiles[fileName].Contains(wordNode.Name))
                             {
                                 messagesInFiles[fileName].Add(wordNode.Name);
                             }
@@ -289,7 +290,8 @@ namespace Lanlara.Xml
                 }
                 LoadFromFolder(scriptsDir, false);
 
-                // Subscribed only after the first load.
+                // Subscribed only after the first load, and once however often a load finds nothing.
+                AppDomain.CurrentDomain.AssemblyLoad -= CurrentDomain_AssemblyLoad;
                 AppDomain.CurrentDomain.AssemblyLoad += CurrentDomain_AssemblyLoad;
             }
         }

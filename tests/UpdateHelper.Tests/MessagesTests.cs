@@ -6,6 +6,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Text.RegularExpressions;
 using Lanlara.Xml;
 using Xunit;
 
@@ -155,6 +158,34 @@ namespace Lanlara.UpdateHelper.Tests
         }
 
         [Fact]
+        public void TheFirstLookupSkipsADynamicAssembly()
+        {
+            // A domain of its own, so that its first lookup finds the dynamic assembly already there.
+            AppDomain domain = AppDomain.CreateDomain("Dynamic", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(DynamicDomain.LookUpBesideADynamicAssembly);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>
+        /// Apart from this class, whose static constructor would make the first lookup.
+        /// </summary>
+        private static class DynamicDomain
+        {
+            public static void LookUpBesideADynamicAssembly()
+            {
+                GC.KeepAlive(typeof(UpdateDialog).Assembly);
+                AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("DynamicForMessages"), AssemblyBuilderAccess.Run);
+                Assert.Equal("Done.", Messages.Get2("Done", "English"));
+            }
+        }
+
+        [Fact]
         public void ReloadMessagesRereadsAFileChangedOnDisk()
         {
             string file = WriteFile("reload.xml", Doc("rl", "ReloadLang", "<Reloaded>before</Reloaded>"));
@@ -162,6 +193,9 @@ namespace Lanlara.UpdateHelper.Tests
             WriteFile("reload.xml", Doc("rl", "ReloadLang", "<Reloaded>after</Reloaded>"));
             Messages.ReloadMessages();
             Assert.Equal("after", Messages.Get2("Reloaded", "ReloadLang"));
+            // Saving after the reload writes each recorded name once.
+            Messages.SaveToFile(file, null);
+            Assert.Single(Regex.Matches(File.ReadAllText(file), "<Reloaded>"));
         }
 
         [Fact]
