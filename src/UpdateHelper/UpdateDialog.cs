@@ -324,11 +324,12 @@ namespace Lanlara.UpdateHelper
                             p3.Start();
                             updateDialog.LogToWindow(Messages.Get("Done"));
                         }
+                        p3.Dispose();
                     }
                     updateDialog.LogToWindow(Messages.Get("WillClosing"));
                     // Leaves the final messages readable for five seconds before the form closes.
                     Thread.Sleep(5000);
-                    updateDialog.Close();
+                    updateDialog.Invoke(new MethodInvoker(updateDialog.Close));
                 }
             }
             catch (Exception ex)
