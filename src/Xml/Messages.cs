@@ -269,8 +269,7 @@ namespace Lanlara.Xml
         {
             if (messagesPool.Count == 0)
             {
-                string s = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string dir = s;
+                string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 string scriptsDir = dir + @"\Scripts";
                 foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
                 {
@@ -283,7 +282,7 @@ namespace Lanlara.Xml
                         LoadFromFile(fileName, false);
                     }
 
-                    foreach (string fileName in Directory.GetFiles(dir, @"*.localization"))
+                    foreach (string fileName in Directory.GetFiles(dir, "*" + localizationFileExtension))
                     {
                         LoadFromFile(fileName, false);
                     }
@@ -311,7 +310,7 @@ namespace Lanlara.Xml
                         LoadFromFile(fileName, replaceMessages);
                     }
 
-                    foreach (string fileName in Directory.GetFiles(folder, @"*.localization"))
+                    foreach (string fileName in Directory.GetFiles(folder, "*" + localizationFileExtension))
                     {
                         LoadFromFile(fileName, replaceMessages);
                     }
@@ -407,14 +406,14 @@ namespace Lanlara.Xml
             {
                 streamWriter.WriteLine(@"<?xml version=""1.0"" encoding=""utf-8"" ?>");
                 streamWriter.WriteLine("\t" + @"<Messages>");
-                foreach (string key1 in langNamesToCodes.Keys)
+                foreach (string lang in langNamesToCodes.Keys)
                 {
-                    streamWriter.WriteLine("\t\t" + string.Format(@"<{0} language=""{1}"">", langNamesToCodes[key1], key1));
-                    foreach (string key2 in messagesPool[langNamesToCodes[key1]].Keys)
+                    streamWriter.WriteLine("\t\t" + string.Format(@"<{0} language=""{1}"">", langNamesToCodes[lang], lang));
+                    foreach (string message in messagesPool[langNamesToCodes[lang]].Keys)
                     {
-                        streamWriter.WriteLine("\t\t\t" + string.Format(@"<{0}>{1}</{0}>",key2,HttpUtility.HtmlEncode(messagesPool[langNamesToCodes[key1]][key2])));
+                        streamWriter.WriteLine("\t\t\t" + string.Format(@"<{0}>{1}</{0}>",message,HttpUtility.HtmlEncode(messagesPool[langNamesToCodes[lang]][message])));
                     }
-                    streamWriter.WriteLine("\t\t" + string.Format(@"</{0}>", langNamesToCodes[key1]));
+                    streamWriter.WriteLine("\t\t" + string.Format(@"</{0}>", langNamesToCodes[lang]));
                 }
                 streamWriter.WriteLine("\t" + @"</Messages>");
             }
@@ -436,21 +435,21 @@ namespace Lanlara.Xml
                 {
                     streamWriter.WriteLine(@"<?xml version=""1.0"" encoding=""utf-8"" ?>");
                     streamWriter.WriteLine("\t" + @"<Messages>");
-                    foreach (string key1 in langNamesToCodes.Keys)
+                    foreach (string lang in langNamesToCodes.Keys)
                     {
-                        streamWriter.WriteLine("\t\t" + string.Format(@"<{0} language=""{1}"">", langNamesToCodes[key1], key1));
-                        foreach (string key2 in messagesInFiles[fileName])
+                        streamWriter.WriteLine("\t\t" + string.Format(@"<{0} language=""{1}"">", langNamesToCodes[lang], lang));
+                        foreach (string message in messagesInFiles[fileName])
                         {
-                            if (messagesPool[langNamesToCodes[key1]].ContainsKey(key2))
+                            if (messagesPool[langNamesToCodes[lang]].ContainsKey(message))
                             {
                                 streamWriter.WriteLine("\t\t\t" + string.Format(@"<{0}>{1}</{0}>",
-                                    key2, 
-                                    HttpUtility.HtmlEncode(messagesPool[langNamesToCodes[key1]][key2])
+                                    message, 
+                                    HttpUtility.HtmlEncode(messagesPool[langNamesToCodes[lang]][message])
                                     )
                                     );
                             }
                         }
-                        streamWriter.WriteLine("\t\t" + string.Format(@"</{0}>", langNamesToCodes[key1]));
+                        streamWriter.WriteLine("\t\t" + string.Format(@"</{0}>", langNamesToCodes[lang]));
                     }
                     streamWriter.WriteLine("\t" + @"</Messages>");
                 }
