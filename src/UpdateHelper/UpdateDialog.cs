@@ -214,9 +214,8 @@ namespace Lanlara.UpdateHelper
         /// </summary>
         private void LogToWindow(string message, bool crlf = true)
         {
-            MethodInvoker del = null;
             if (logTextBox.InvokeRequired)
-                logTextBox.Invoke(del ?? (del = 
+                logTextBox.Invoke(new MethodInvoker(
                     () => logTextBox.AppendText(message + (crlf ? "\n" : ""))));
             else
             {
@@ -234,13 +233,12 @@ namespace Lanlara.UpdateHelper
         /// Runs the whole sequence off the UI thread; an exception skips the remaining steps and
         /// its text is written to the log.
         /// </summary>
-        private static void UpdateThread(object p)
+        private static void UpdateThread(object dialog)
         {
-            var updateDialog = (UpdateDialog) p;
+            var updateDialog = (UpdateDialog) dialog;
             try
             {
-                IntPtr pidPtr = updateDialog.pid;
-                int pid = pidPtr.ToInt32();
+                int pid = updateDialog.pid.ToInt32();
                 // A zero pid, meaning no /pid switch was given, skips the wait.
                 if (pid != 0)
                 {
@@ -281,25 +279,25 @@ namespace Lanlara.UpdateHelper
                     updateDialog.LogToWindow(Messages.Get("Done"));
                 }
                 if (updateDialog.pathToUpdate != null)
-                    foreach (string s in updateDialog.pathToUpdate)
+                    foreach (string path in updateDialog.pathToUpdate)
                     {
                         // An empty path, from "/path:" with nothing after it, is skipped.
-                        if (!string.IsNullOrEmpty(s))
+                        if (!string.IsNullOrEmpty(path))
                         {
                             updateDialog.LogToWindow(Messages.Get("ExecutingUpdate"), false);
                             // Each installer runs to completion before the next one starts. The
                             // exit code is only logged, so a failing installer stops neither the
                             // rest nor the restart.
-                            using (var p2 = new Process())
+                            using (var installer = new Process())
                             {
-                                p2.StartInfo.FileName = s;
+                                installer.StartInfo.FileName = path;
                                 if (!string.IsNullOrEmpty(updateDialog.updateCmdArgs))
                                 {
-                                    p2.StartInfo.Arguments = updateDialog.updateCmdArgs;
+                                    installer.StartInfo.Arguments = updateDialog.updateCmdArgs;
                                 }
-                                p2.Start();
-                                p2.WaitForExit();
-                                updateDialog.LogToWindow(string.Format(Messages.Get("DoneWithExitCode"), p2.ExitCode));
+                                installer.Start();
+                                installer.WaitForExit();
+                                updateDialog.LogToWindow(string.Format(Messages.Get("DoneWithExitCode"), installer.ExitCode));
                             }
                         }
                     }
@@ -307,11 +305,11 @@ namespace Lanlara.UpdateHelper
                     if (!string.IsNullOrEmpty(updateDialog.parentExecName))
                     {
                         updateDialog.LogToWindow(Messages.Get("RunUpdatedApplication"), false);
-                        var p3 = new Process();
+                        var restart = new Process();
                         if (!updateDialog.service)
                         {
-                            p3.StartInfo.FileName = updateDialog.parentExecName;
-                            p3.Start();
+                            restart.StartInfo.FileName = updateDialog.parentExecName;
+                            restart.Start();
                             updateDialog.LogToWindow(Messages.Get("Done"));
                         }
                         else
@@ -319,12 +317,12 @@ namespace Lanlara.UpdateHelper
                             // The service name is quoted so that a name with spaces stays one
                             // argument: "My Host" becomes net start "My Host". The helper does not
                             // wait for net to finish.
-                            p3.StartInfo.FileName = "net";
-                            p3.StartInfo.Arguments = string.Format("start \"{0}\"", updateDialog.parentExecName);
-                            p3.Start();
+                            restart.StartInfo.FileName = "net";
+                            restart.StartInfo.Arguments = string.Format("start \"{0}\"", updateDialog.parentExecName);
+                            restart.Start();
                             updateDialog.LogToWindow(Messages.Get("Done"));
                         }
-                        p3.Dispose();
+                        restart.Dispose();
                     }
                     updateDialog.LogToWindow(Messages.Get("WillClosing"));
                     // Leaves the final messages readable for five seconds before the form closes.
