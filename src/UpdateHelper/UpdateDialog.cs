@@ -301,34 +301,32 @@ namespace Lanlara.UpdateHelper
                             }
                         }
                     }
+                if (!string.IsNullOrEmpty(updateDialog.parentExecName))
                 {
-                    if (!string.IsNullOrEmpty(updateDialog.parentExecName))
+                    updateDialog.LogToWindow(Messages.Get("RunUpdatedApplication"), false);
+                    var restart = new Process();
+                    if (!updateDialog.service)
                     {
-                        updateDialog.LogToWindow(Messages.Get("RunUpdatedApplication"), false);
-                        var restart = new Process();
-                        if (!updateDialog.service)
-                        {
-                            restart.StartInfo.FileName = updateDialog.parentExecName;
-                            restart.Start();
-                            updateDialog.LogToWindow(Messages.Get("Done"));
-                        }
-                        else
-                        {
-                            // The service name is quoted so that a name with spaces stays one
-                            // argument: "My Host" becomes net start "My Host". The helper does not
-                            // wait for net to finish.
-                            restart.StartInfo.FileName = "net";
-                            restart.StartInfo.Arguments = string.Format("start \"{0}\"", updateDialog.parentExecName);
-                            restart.Start();
-                            updateDialog.LogToWindow(Messages.Get("Done"));
-                        }
-                        restart.Dispose();
+                        restart.StartInfo.FileName = updateDialog.parentExecName;
+                        restart.Start();
+                        updateDialog.LogToWindow(Messages.Get("Done"));
                     }
-                    updateDialog.LogToWindow(Messages.Get("WillClosing"));
-                    // Leaves the final messages readable for five seconds before the form closes.
-                    Thread.Sleep(5000);
-                    updateDialog.Invoke(new MethodInvoker(updateDialog.Close));
+                    else
+                    {
+                        // The service name is quoted so that a name with spaces stays one
+                        // argument: "My Host" becomes net start "My Host". The helper does not
+                        // wait for net to finish.
+                        restart.StartInfo.FileName = "net";
+                        restart.StartInfo.Arguments = string.Format("start \"{0}\"", updateDialog.parentExecName);
+                        restart.Start();
+                        updateDialog.LogToWindow(Messages.Get("Done"));
+                    }
+                    restart.Dispose();
                 }
+                updateDialog.LogToWindow(Messages.Get("WillClosing"));
+                // Leaves the final messages readable for five seconds before the form closes.
+                Thread.Sleep(5000);
+                updateDialog.Invoke(new MethodInvoker(updateDialog.Close));
             }
             catch (Exception ex)
             {
